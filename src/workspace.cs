@@ -111,7 +111,7 @@ public partial class Workspace : Window
     /// followed, so a 3xx reply fails at EnsureSuccessStatusCode.
     /// </summary>
     readonly HttpClient http=new(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false})
-    {BaseAddress=new("https://api.telvitix.example/v1/"),Timeout=TimeSpan.FromSeconds(20)};
+    {BaseAddress=new(Environment.GetEnvironmentVariable("TELVITIX_API")??"https://api.telvitix.example/v1/"),Timeout=TimeSpan.FromSeconds(20)};
     readonly System.Windows.Threading.DispatcherTimer expiry=new();
     DateTime deadline;
     /// <summary>
