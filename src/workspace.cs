@@ -512,8 +512,7 @@ public partial class Workspace : Window
             var emails=Field(invitation,"Email addresses, separated by commas","");
             var role=Options(invitation,"Project role",["Can view","Can contribute"]);
             // The text is split on commas only, and each piece is sent as typed.
-            Func<Task> invite=()=>act("invite-many",new{tenant,emails=emails.Text.Split(','),contributor=role.SelectedIndex==1});
-            ActionButton(invitation,"Send invitations",async(_,_)=>await Run(invite));
+            ActionButton(invitation,"Send invitations",async(_,_)=>await Run(()=>act("invite-many",new{tenant,emails=emails.Text.Split(','),contributor=role.SelectedIndex==1})));
             // Owners are not offered removal.
             foreach(Member person in people.Where(m=>!m.Owner))
             {
@@ -528,8 +527,7 @@ public partial class Workspace : Window
             if(d.Items.Length==0)Copy(Detail,"Choose an existing folder in the Mac app to add files. Project folders here organise shared items.");
             var newFolder=Group(Detail,"New folder");
             var name=Field(newFolder,"Folder name visible to TelviTix","");
-            Func<Task> folderAction=()=>act("folder",new{tenant,name=name.Text});
-            ActionButton(newFolder,"Create folder",async(_,_)=>await Run(folderAction));
+            ActionButton(newFolder,"Create folder",async(_,_)=>await Run(()=>act("folder",new{tenant,name=name.Text})));
             async Task save(Entry a,TextBox label,string[] folders,ComboBox folder,ComboBox type)
             {
                 // Vault items have no folder or category boxes, so they save with no folder and
