@@ -471,7 +471,7 @@ public partial class Workspace : Window
                     if(current==token&&Choices.SelectedItem==project)await Open(project);
                 }
             }
-            var d=await Post<DirectoryData>("account/directory",new{tenant});
+            var directory=await Post<DirectoryData>("account/directory",new{tenant});
             if(current!=token||Choices.SelectedItem!=project)return;
             var people=await Post<Member[]>("account/members",new{tenant});
             if(current!=token||Choices.SelectedItem!=project)return;
@@ -482,18 +482,18 @@ public partial class Workspace : Window
             {
                 var controls=Group(parent,scope==""?"Project roles":"Manage access");
                 Copy(controls,"Contributors can publish their own items. Viewers can receive approved copies. Removing access stops future transfers only.");
-                foreach(Person p in d.People)
+                foreach(Person p in directory.People)
                 {
                     // A missing limit gives -1, meaning the scope inherits its access.
-                    int Level(string key)=>d.Limits.FirstOrDefault(l=>l.Person==p.Id&&l.Scope==key)?.Level??-1;
+                    int Level(string key)=>directory.Limits.FirstOrDefault(l=>l.Person==p.Id&&l.Scope==key)?.Level??-1;
                     bool root=scope=="";
-                    int current=root?p.Contributor?2:1:Level(scope);
+                    int level=root?p.Contributor?2:1:Level(scope);
                     // Combo index from level: for roles, 1 gives 0 and 2 gives 1; for scopes, -1
                     // through 2 give 0 through 3, Inherit through Can contribute.
                     var choice=Options(controls,p.Email,root
                         ?new[]{"Can view","Can contribute"}
                         :new[]{"Inherit","No access","Can view","Can contribute"},
-                        root?current-1:current+1);
+                        root?level-1:level+1);
                     if(!root)
                     {
                         // Effective access is the lowest of the person's role, the folder level
@@ -501,7 +501,7 @@ public partial class Workspace : Window
                         // contributor, folder at 1 and item inheriting gives min(2, 1) = 1, then
                         // min(1, 2) = 1, shown as View.
                         int usable=Math.Min(p.Contributor?2:1,Level(folder)<0?2:Level(folder));
-                        Copy(controls,"Effective access · "+(new[]{"None","View","Contribute"})[Math.Min(usable,current<0?2:current)]);
+                        Copy(controls,"Effective access · "+(new[]{"None","View","Contribute"})[Math.Min(usable,level<0?2:level)]);
                     }
                     ActionButton(controls,"Apply",async(_,_)=>await Run(()=>act("permission",
                         new{tenant,scope,target=p.Id,level=choice.SelectedIndex+(root?1:-1)})));
@@ -524,7 +524,7 @@ public partial class Workspace : Window
                 });
             }
             Copy(Detail,"Files & folders",true);
-            if(d.Items.Length==0)Copy(Detail,"Choose an existing folder in the Mac app to add files. Project folders here organise shared items.");
+            if(directory.Items.Length==0)Copy(Detail,"Choose an existing folder in the Mac app to add files. Project folders here organise shared items.");
             var newFolder=Group(Detail,"New folder");
             var name=Field(newFolder,"Folder name visible to TelviTix","");
             ActionButton(newFolder,"Create folder",async(_,_)=>await Run(()=>act("folder",new{tenant,name=name.Text})));
@@ -541,29 +541,29 @@ public partial class Workspace : Window
                 Access(box,a.Id,a.Folder);
                 var label=Field(box,"Display label visible to TelviTix",a.Label??"");
                 // Folder ids line up with the labels below; index 0 is the empty id for no folder.
-                string[] folders=new[]{""}.Concat(d.Folders.Select(f=>f.Id)).ToArray();
+                string[] folders=new[]{""}.Concat(directory.Folders.Select(f=>f.Id)).ToArray();
                 var folder=a.Kind=="vault"?null:Options(box,"Folder",
-                    new[]{"No folder"}.Concat(d.Folders.Select(f=>f.Label)).ToArray(),Array.IndexOf(folders,a.Folder??""));
+                    new[]{"No folder"}.Concat(directory.Folders.Select(f=>f.Label)).ToArray(),Array.IndexOf(folders,a.Folder??""));
                 var type=a.Kind=="vault"?null:Options(box,"Category",["File","AI output"],a.Output?1:0);
                 ActionButton(box,"Save details",async(_,_)=>await Run(()=>save(a,label,folders,folder,type)));
             }
-            foreach(Folder folder in d.Folders)
+            foreach(Folder folder in directory.Folders)
             {
                 var box=Group(Detail,folder.Label);
                 Access(box,folder.Id);
                 // An item can be listed in more than one section; for example, an AI output inside
                 // a folder appears under that folder and again under AI outputs.
-                foreach(Entry a in d.Items.Where(a=>a.Folder==folder.Id))Row(box,a);
+                foreach(Entry a in directory.Items.Where(a=>a.Folder==folder.Id))Row(box,a);
             }
-            foreach(Entry a in d.Items.Where(a=>a.Folder is null&&a.Kind=="context"&&!a.Output))Row(Detail,a);
+            foreach(Entry a in directory.Items.Where(a=>a.Folder is null&&a.Kind=="context"&&!a.Output))Row(Detail,a);
             Copy(Detail,"AI outputs",true);
-            foreach(Entry a in d.Items.Where(a=>a.Output))Row(Detail,a);
+            foreach(Entry a in directory.Items.Where(a=>a.Output))Row(Detail,a);
             Copy(Detail,"Passwords & access keys",true);
             Copy(Detail,"Private until shared with an approved device.");
-            foreach(Entry a in d.Items.Where(a=>a.Kind=="vault"))Row(Detail,a);
+            foreach(Entry a in directory.Items.Where(a=>a.Kind=="vault"))Row(Detail,a);
             var recent=Group(Detail,"Recent activity");
             // The first 15 items in the order the server returned them.
-            foreach(Entry a in d.Items.Take(15))
+            foreach(Entry a in directory.Items.Take(15))
                 Copy(recent,(a.Label??a.Id)+" · v"+a.Revision+" · "+a.Updated.LocalDateTime);
         }
         // Shown to every role. An asset counts as backed up only if a backup has the same key and
